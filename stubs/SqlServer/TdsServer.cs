@@ -76,7 +76,8 @@ namespace SqlServerStandIn
         {
             Session s = new Session(this, null);
             s.Open(CreateDatabase(database), database);
-            s.Execute(sql, new Dictionary<string, object>(), new MemoryStream(), false);
+            string erro = s.Execute(sql, new Dictionary<string, object>(), new MemoryStream(), false);
+            if (erro != null) throw new InvalidOperationException(erro);
         }
     }
 
@@ -387,9 +388,10 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// Runs each statement of a batch and writes its result set or row count; the first error
-        /// ends the batch with an error token, which the client raises as SqlException.
+        /// ends the batch with an error token, which the client raises as SqlException, and is
+        /// returned.
         /// </summary>
-        public void Execute(string sql, Dictionary<string, object> parameters, MemoryStream reply, bool rpc)
+        public string Execute(string sql, Dictionary<string, object> parameters, MemoryStream reply, bool rpc)
         {
             BinaryWriter w = new BinaryWriter(reply, Encoding.Unicode);
             try
@@ -437,7 +439,7 @@ namespace SqlServerStandIn
             {
                 Error(w, 50000, 16, ex.Message);
                 Done(reply, rpc ? DONEPROC : DONE, 0x02, 0, 0);
-                return;
+                return ex.Message;
             }
             if (rpc)
             {
@@ -449,6 +451,7 @@ namespace SqlServerStandIn
             {
                 Done(reply, DONE, 0, 0, 0);
             }
+            return null;
         }
 
         void ListDatabases()

@@ -34,6 +34,7 @@ namespace IMS_Srv.Tests
         [Fact]
         public void OnStart_CarregaDefinicoesEAListagemRecusadaFicaNoEventLog()
         {
+            MainMod.FTP_Address = "";
             Service1 servico = new Service1();
             Chama(servico, "OnStart", new object[] { new string[0] });
             Chama(servico, "OnStop");
