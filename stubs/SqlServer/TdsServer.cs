@@ -118,14 +118,23 @@ namespace SqlServerStandIn
                 while ((message = ReadMessage(out type)) != null)
                 {
                     MemoryStream reply = new MemoryStream();
-                    switch (type)
+                    try
                     {
-                        case 0x12: PreLogin(reply); break;
-                        case 0x10: if (!Login(message, reply)) { Send(reply); return; } break;
-                        case 0x01: Execute(Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), new Dictionary<string, object>(), reply, false); break;
-                        case 0x03: Rpc(message, reply); break;
-                        case 0x0E: Transaction(message, reply); break;
-                        case 0x06: Done(reply, DONE, 0x20, 0, 0); break;
+                        switch (type)
+                        {
+                            case 0x12: PreLogin(reply); break;
+                            case 0x10: if (!Login(message, reply)) { Send(reply); return; } break;
+                            case 0x01: Execute(Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), new Dictionary<string, object>(), reply, false); break;
+                            case 0x03: Rpc(message, reply); break;
+                            case 0x0E: Transaction(message, reply); break;
+                            case 0x06: Done(reply, DONE, 0x20, 0, 0); break;
+                        }
+                    }
+                    catch (Exception ex) when (!(ex is IOException))
+                    {
+                        reply = new MemoryStream();
+                        Error(new BinaryWriter(reply), 50000, 16, ex.Message);
+                        Done(reply, DONE, 0x02, 0, 0);
                     }
                     Send(reply);
                 }
