@@ -101,7 +101,7 @@ namespace IMS_Srv.Tests
             Executa(db, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IMSXPort.sql")));
             Executa(db, TabelasERP);
             Executa(db, "insert into ParamGeral (ContribuinteEmpresa) values (@p0)", contribuinte);
-            Executa(db, "insert into IMSXPORT_Config (CodigoFonteDados,Pais,HoraIni,HoraFim,DiasCompara,DataControlo,DataUltimaExportacao) values (@p0,'PT','00:00','23:59',-4,'2026-01-01','')", fonte);
+            Executa(db, "insert into IMSXPORT_Config (CodigoFonteDados,Pais,HoraIni,HoraFim,DiasCompara,DataControlo,DataUltimaExportacao) values (@p0,@p1,@p2,@p3,@p4,@p5,@p6)", fonte, "PT", "00:00", "23:59", -4, "2026-01-01", "");
             MainMod.SQLDatabase = db;
             MainMod.LoadConfig();
         }
@@ -112,14 +112,14 @@ namespace IMS_Srv.Tests
         /// </summary>
         public static void Vendas(string db)
         {
-            Executa(db, "insert into Fornece (Codigo,Descricao) values ('F1','Fornecedor Um')");
-            Executa(db, "insert into TabPostal (Codigo,Descricao) values ('1000-001','Lisboa')");
-            Executa(db, "insert into Clientes (Codigo,Descricao,Morada,Local,Policia,CodPost,Telefone,Fax,Email,Contribuinte,DataCriacao,datasys,Grupo) values (@p0,@p1,'Rua A','Lisboa','1','1000-001','210000001','210000002','a@x.pt','500000001','2020-05-06','2026-11-30 09:00:00',@p2)", "C1", "Farmacia Um", "A");
-            Executa(db, "insert into Clientes (Codigo,Descricao,Morada,Local,Policia,CodPost,Telefone,Fax,Email,Contribuinte,DataCriacao,datasys,Grupo) values (@p0,@p1,'Rua B','Porto','2','4000 002','220000001','','','500000002','2021-01-02','2026-11-30 09:00:00',@p2)", "C2", "Farmacia Dois", "B");
-            Executa(db, "insert into Produtos (Codigo,Descricao,ForneceExterno,datasys,Grupo) values ('P1','Produto Um','F1','2026-12-01 10:00:00','G1')");
-            Executa(db, "insert into Produtos (Codigo,Descricao,ForneceExterno,datasys,Grupo) values ('P2','Produto Dois','F1','2026-12-01 10:00:00','G2')");
-            Executa(db, "insert into Produtos (Codigo,Descricao,ForneceExterno,datasys,Grupo) values ('P3','Produto Tres','F9','2026-12-01 10:00:00','G1')");
-            Executa(db, "insert into IMSXport_MovProduto (Patamar,Conteudo,Transaccao) values ('Tipo','FT','1')");
+            Executa(db, "insert into Fornece (Codigo,Descricao) values (@p0,@p1)", "F1", "Fornecedor Um");
+            Executa(db, "insert into TabPostal (Codigo,Descricao) values (@p0,@p1)", "1000-001", "Lisboa");
+            Executa(db, "insert into Clientes (Codigo,Descricao,Morada,Local,Policia,CodPost,Telefone,Fax,Email,Contribuinte,DataCriacao,datasys,Grupo) values (@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9,@p10,@p11,@p12)", "C1", "Farmacia Um", "Rua A", "Lisboa", "1", "1000-001", "210000001", "210000002", "a@x.pt", "500000001", "2020-05-06", "2026-11-30 09:00:00", "A");
+            Executa(db, "insert into Clientes (Codigo,Descricao,Morada,Local,Policia,CodPost,Telefone,Fax,Email,Contribuinte,DataCriacao,datasys,Grupo) values (@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9,@p10,@p11,@p12)", "C2", "Farmacia Dois", "Rua B", "Porto", "2", "4000 002", "220000001", "", "", "500000002", "2021-01-02", "2026-11-30 09:00:00", "B");
+            Executa(db, "insert into Produtos (Codigo,Descricao,ForneceExterno,datasys,Grupo) values (@p0,@p1,@p2,@p3,@p4)", "P1", "Produto Um", "F1", "2026-12-01 10:00:00", "G1");
+            Executa(db, "insert into Produtos (Codigo,Descricao,ForneceExterno,datasys,Grupo) values (@p0,@p1,@p2,@p3,@p4)", "P2", "Produto Dois", "F1", "2026-12-01 10:00:00", "G2");
+            Executa(db, "insert into Produtos (Codigo,Descricao,ForneceExterno,datasys,Grupo) values (@p0,@p1,@p2,@p3,@p4)", "P3", "Produto Tres", "F9", "2026-12-01 10:00:00", "G1");
+            Executa(db, "insert into IMSXport_MovProduto (Patamar,Conteudo,Transaccao) values (@p0,@p1,@p2)", "Tipo", "FT", "1");
             Movimento(db, "2026-12-09", "10:00", "C1", "P1", 10, "C", "A1");
             Movimento(db, "2026-12-09", "18:00", "C2", "P2", 4, "C", "A1");
             Movimento(db, "2026-12-09", "19:00", "C1", "P1", 2, "C", "A2");
@@ -129,7 +129,7 @@ namespace IMS_Srv.Tests
 
         public static void Movimento(string db, string data, string hora, string cliente, string produto, int quantidade, string clifor, string armazem)
         {
-            Executa(db, "insert into MovProduto (Data,Hora,Identifica,Tipo,Terceiro,Codigo,Bonus,QuantNormal,CliFor,Aplic,AfectaStk,Vendedor,Armazem) values (@p0,@p1,'FT 1','FT',@p2,@p3,0,@p4,@p5,'FC','S-','V1',@p6)", data, hora, cliente, produto, quantidade, clifor, armazem);
+            Executa(db, "insert into MovProduto (Data,Hora,Identifica,Tipo,Terceiro,Codigo,Bonus,QuantNormal,CliFor,Aplic,AfectaStk,Vendedor,Armazem) values (@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9,@p10,@p11,@p12)", data, hora, "FT 1", "FT", cliente, produto, 0, quantidade, clifor, "FC", "S-", "V1", armazem);
         }
 
         public static object Chama(Service1 servico, string metodo, params object[] args)

@@ -170,11 +170,11 @@ namespace IMS_Srv.Tests
             {
                 Executa("eurogest_perc", "delete from IMSXPort_TransaMovProduto");
                 Executa("eurogest_perc", "delete from IMSXport_MovProduto");
-                Executa("eurogest_perc", "insert into IMSXPort_TransaMovProduto (Data,C11) values ('2026-12-09',@p0)", 10);
-                Executa("eurogest_perc", "insert into IMSXPort_TransaMovProduto (Data,C11) values ('2026-12-09',@p0)", 7);
-                Executa("eurogest_perc", "insert into IMSXport_MovProduto (Patamar,Conteudo) values ('Percentagem',@p0)", caso.Perc);
-                Executa("eurogest_perc", "insert into IMSXport_MovProduto (Patamar,Conteudo) values ('CasasDec',@p0)", caso.Casas);
-                Executa("eurogest_perc", "insert into IMSXport_MovProduto (Patamar,Conteudo) values ('Arredonda',@p0)", caso.Modo);
+                Executa("eurogest_perc", "insert into IMSXPort_TransaMovProduto (Data,C11) values (@p0,@p1)", "2026-12-09", 10);
+                Executa("eurogest_perc", "insert into IMSXPort_TransaMovProduto (Data,C11) values (@p0,@p1)", "2026-12-09", 7);
+                Executa("eurogest_perc", "insert into IMSXport_MovProduto (Patamar,Conteudo) values (@p0,@p1)", "Percentagem", caso.Perc);
+                Executa("eurogest_perc", "insert into IMSXport_MovProduto (Patamar,Conteudo) values (@p0,@p1)", "CasasDec", caso.Casas);
+                Executa("eurogest_perc", "insert into IMSXport_MovProduto (Patamar,Conteudo) values (@p0,@p1)", "Arredonda", caso.Modo);
 
                 Assert.True((bool)Chama(servico, "ProcessaPerc2", "2026-12-09"));
 
@@ -207,8 +207,8 @@ namespace IMS_Srv.Tests
             Vendas("eurogest_filtros");
             Service1 servico = new Service1();
 
-            Executa("eurogest_filtros", "insert into IMSXport_Clientes (Patamar,Conteudo) values ('Grupo',@p0)", "A");
-            Executa("eurogest_filtros", "insert into IMSXport_Produtos (Patamar,Conteudo) values ('Grupo',@p0)", "G2");
+            Executa("eurogest_filtros", "insert into IMSXport_Clientes (Patamar,Conteudo) values (@p0,@p1)", "Grupo", "A");
+            Executa("eurogest_filtros", "insert into IMSXport_Produtos (Patamar,Conteudo) values (@p0,@p1)", "Grupo", "G2");
             Assert.True((bool)Chama(servico, "ProcessaClientes"));
             Assert.True((bool)Chama(servico, "ProcessaProdutos"));
             Assert.Equal(new[] { "C1" }, Texto("eurogest_filtros", "select C2 from IMSXPORT_TransaClientes"));
