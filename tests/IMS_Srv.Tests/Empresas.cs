@@ -49,22 +49,28 @@ namespace IMS_Srv.Tests
             "CREATE TABLE Produtos (Codigo varchar(20), Descricao varchar(100), ForneceExterno varchar(20), datasys datetime, Grupo varchar(10), Familia varchar(10), SubFamilia varchar(10), VendedorHabitual varchar(10), Situacao varchar(10), Medic varchar(10));" +
             "CREATE TABLE MovProduto (Data varchar(10), Hora varchar(5), Identifica varchar(20), Tipo varchar(10), Terceiro varchar(20), Codigo varchar(20), Bonus int, QuantNormal money, CliFor varchar(1), Aplic varchar(2), AfectaStk varchar(2), Vendedor varchar(10), Armazem varchar(10));";
 
-        public static string ConnStr(string db)
+        /// <summary>
+        /// A command on an open connection to db, with the values as @p0, @p1, ...
+        /// </summary>
+        static SqlCommand Comando(string db, string sql, object[] valores)
         {
-            return MainMod.ConnStrSQL(db);
+            SqlConnection conn = new SqlConnection(MainMod.ConnStrSQL(db));
+            conn.Open();
+            SqlCommand comm = new SqlCommand(sql, conn);
+            for (int i = 0; i < valores.Length; i++)
+            {
+                comm.Parameters.AddWithValue("@p" + i, valores[i]);
+            }
+            return comm;
         }
 
         public static int Executa(string db, string sql, params object[] valores)
         {
-            using (SqlConnection conn = new SqlConnection(ConnStr(db)))
+            using (SqlCommand comm = Comando(db, sql, valores))
             {
-                conn.Open();
-                SqlCommand comm = new SqlCommand(sql, conn);
-                for (int i = 0; i < valores.Length; i++)
-                {
-                    comm.Parameters.AddWithValue("@p" + i, valores[i] ?? DBNull.Value);
-                }
-                return comm.ExecuteNonQuery();
+                int n = comm.ExecuteNonQuery();
+                comm.Connection.Close();
+                return n;
             }
         }
 
@@ -74,19 +80,15 @@ namespace IMS_Srv.Tests
         public static List<object> Coluna(string db, string sql, params object[] valores)
         {
             List<object> lista = new List<object>();
-            using (SqlConnection conn = new SqlConnection(ConnStr(db)))
+            using (SqlCommand comm = Comando(db, sql, valores))
             {
-                conn.Open();
-                SqlCommand comm = new SqlCommand(sql, conn);
-                for (int i = 0; i < valores.Length; i++)
-                {
-                    comm.Parameters.AddWithValue("@p" + i, valores[i]);
-                }
                 SqlDataReader dr = comm.ExecuteReader();
                 while (dr.Read())
                 {
                     lista.Add(dr[0]);
                 }
+                dr.Close();
+                comm.Connection.Close();
             }
             return lista;
         }
