@@ -26,6 +26,7 @@ namespace IMS_Srv
         public static int FTP_Port = 22;
         public static string FTP_Login = "";
         public static string FTP_Pass = "";
+        public static string FTP_HostKey = "";
         public static string ZIP_Password = "";
 
         public static string Config_HoraIni = "";
@@ -37,7 +38,8 @@ namespace IMS_Srv
         public static string Config_Pais = "";
 
         /// <summary>
-        /// Reads IMS_Srv.xml beside the executable: SQL Server, SFTP upload target and zip password.
+        /// Reads IMS_Srv.xml beside the executable: SQL Server, SFTP upload target with its host key
+        /// fingerprint, and zip password.
         /// </summary>
         public static void LoadConfigXML()
         {
@@ -55,6 +57,7 @@ namespace IMS_Srv
                 FTP_Login = cfg["FTP_Login"].InnerText;
                 FTP_Pass = cfg["FTP_Pass"].InnerText;
                 ZIP_Password = cfg["ZIP_Password"].InnerText;
+                FTP_HostKey = cfg["FTP_HostKey"].InnerText;
             }
             catch (Exception ex)
             {

@@ -145,12 +145,17 @@ namespace IMS_Srv
             // list is replaced, not cleared, so tax numbers that vanished from the listing stop
             // being exported. If the listing fails, the list stays empty and nothing is exported
             // until the next refresh.
-            tmrMain.Stop();
-            tmrValid.Stop();
-            listaContribuintes = new List<string>();
-            checkftpe();
-            tmrValid.Start();
-            tmrMain.Start();
+            // The lock waits for a running export tick to end, so the tick is never restarted
+            // while it runs.
+            lock (listaEmpresas)
+            {
+                tmrMain.Stop();
+                tmrValid.Stop();
+                listaContribuintes = new List<string>();
+                checkftpe();
+                tmrValid.Start();
+                tmrMain.Start();
+            }
         } 
 
         private void CarregaListaEmpresas()
@@ -331,139 +336,149 @@ namespace IMS_Srv
         void tmrMain_Elapsed(object sender, ElapsedEventArgs e)
         {
             // The timer is stopped for the length of the tick so a slow export is not re-entered.
-            // Every path out of this handler has to start it again.
+            // Every path out of this handler, an exception included, starts it again. The lock
+            // keeps the listing refresh (tmrValid_Elapsed) from running beside the tick.
             tmrMain.Stop();
 
-            if (listaEmpresas.Count == 0)
+            try
             {
-                // With no companies loaded, this tick only loads them; exporting starts on the
-                // next tick, 30 seconds later.
-                CarregaListaEmpresas(); //verifica as empresas do servidor
-                tmrMain.Start();
-            }
-            else
-            {
-                foreach (Empresa em in listaEmpresas)
+                lock (listaEmpresas)
                 {
-                    // A failed licence check ends the whole tick, so companies later in the list
-                    // wait for the next tick. The check runs before the tax-number filter.
-                    if (!DataProcVal(em.Database)) 
+                    if (listaEmpresas.Count == 0)
                     {
+                        // With no companies loaded, this tick only loads them; exporting starts on the
+                        // next tick, 30 seconds later.
+                        CarregaListaEmpresas(); //verifica as empresas do servidor
                         tmrMain.Start();
-                        return;
                     }
-
-                    // Only companies whose tax number appeared in the remote listing are exported.
-                    // The match is an exact string comparison with the 9 characters taken after
-                    // the prefix.
-                    if(!listaContribuintes.Contains(em.Contribuinte)) {
-                        continue;
-                    }
-
-                    bool OK = false;
-                    DateTime datenow = DateTime.Now;
-                    String timenow = datenow.ToString("HH:mm");
-
-                    // Processing goes through shared MainMod state, so companies are handled one
-                    // at a time. ActualizaUltDataProcessamento finds the current company by this
-                    // name.
-                    MainMod.SQLDatabase = em.Database;
-
-
-                    MainMod.Config_DataUltimaExportacao = em.DataUltimaExportacao;
-
-                    // Once today is exported, the company is skipped unless it has pending
-                    // requests. That skip also bypasses LoadConfig and the time-window check.
-                    if (datenow.ToString("yyyy-MM-dd") == MainMod.Config_DataUltimaExportacao)
+                    else
                     {
-                        //se ja foi exportado a data limite e nao tem pedidos de exportacacao, nao continua
-                        if (!TemPedidos())
-                            continue;
-
-                    }
-
-                    // Runs after MainMod.SQLDatabase is set. The time window and date settings
-                    // used below are read from MainMod after it.
-                    MainMod.LoadConfig();
-
-                    // HH:mm strings order correctly because they are zero-padded 24-hour times.
-                    // Both bounds are inclusive: with Config_HoraIni "08:00" and Config_HoraFim
-                    // "20:00", 08:00 and 20:00 pass and 07:59 does not. A window that wraps past
-                    // midnight never matches.
-                    int res = string.Compare(timenow, MainMod.Config_HoraIni);
-                    if (res != -1)
-                    {
-                        int res2 = string.Compare(MainMod.Config_HoraFim, timenow);
-                        if (res2 != -1)
+                        foreach (Empresa em in listaEmpresas)
                         {
-                            OK = true;
-                        }
-                    }
-
-                    if (OK)
-                    {
-                        // Automatic export runs at most once per day; after that, only requests
-                        // are served.
-                        if (datenow.ToString("yyyy-MM-dd") != MainMod.Config_DataUltimaExportacao)
-                        {
-                            ProcessaDados(datenow, 0);
-                        }
-
-                        //Ver se exitem Pedidos por processar
-                        SqlConnection conn = new SqlConnection();
-                        conn.ConnectionString = MainMod.ConnStrDBSQL();
-
-                        int numregisto = 0;
-                        String pdata = "";
-
-                        try
-                        {
-                            conn.Open();
-
-                            SqlCommand comm = new SqlCommand();
-                            comm.Connection = conn;
-                            // One request per tick, oldest numregisto first, and only inside the
-                            // time window. A failed query leaves numregisto at 0, which reads as
-                            // no pending request.
-                            comm.CommandText = "Select top 1 * from IMSXPORT_Pedidos where isnull(Processado,0)=0 order by numregisto";
-                            SqlDataReader dr = comm.ExecuteReader();
-
-                            if (dr.Read())
+                            // A failed licence check ends the whole tick, so companies later in the list
+                            // wait for the next tick. The check runs before the tax-number filter.
+                            if (!DataProcVal(em.Database)) 
                             {
-                                numregisto = MainMod.drint(dr["numregisto"]);
-                                pdata = dr["data"].ToString();
+                                tmrMain.Start();
+                                return;
                             }
-                            dr.Close();
-                            dr.Dispose();
 
-                            conn.Close();
+                            // Only companies whose tax number appeared in the remote listing are exported.
+                            // The match is an exact string comparison with the 9 characters taken after
+                            // the prefix.
+                            if(!listaContribuintes.Contains(em.Contribuinte)) {
+                                continue;
+                            }
 
+                            bool OK = false;
+                            DateTime datenow = DateTime.Now;
+                            String timenow = datenow.ToString("HH:mm");
+
+                            // Processing goes through shared MainMod state, so companies are handled one
+                            // at a time. ActualizaUltDataProcessamento finds the current company by this
+                            // name.
+                            MainMod.SQLDatabase = em.Database;
+
+
+                            MainMod.Config_DataUltimaExportacao = em.DataUltimaExportacao;
+
+                            // Once today is exported, the company is skipped unless it has pending
+                            // requests. That skip also bypasses LoadConfig and the time-window check.
+                            if (datenow.ToString("yyyy-MM-dd") == MainMod.Config_DataUltimaExportacao)
+                            {
+                                //se ja foi exportado a data limite e nao tem pedidos de exportacacao, nao continua
+                                if (!TemPedidos())
+                                    continue;
+
+                            }
+
+                            // Runs after MainMod.SQLDatabase is set. The time window and date settings
+                            // used below are read from MainMod after it.
+                            MainMod.LoadConfig();
+
+                            // HH:mm strings order correctly because they are zero-padded 24-hour times.
+                            // Both bounds are inclusive: with Config_HoraIni "08:00" and Config_HoraFim
+                            // "20:00", 08:00 and 20:00 pass and 07:59 does not. A window that wraps past
+                            // midnight never matches.
+                            int res = string.Compare(timenow, MainMod.Config_HoraIni);
+                            if (res != -1)
+                            {
+                                int res2 = string.Compare(MainMod.Config_HoraFim, timenow);
+                                if (res2 != -1)
+                                {
+                                    OK = true;
+                                }
+                            }
+
+                            if (OK)
+                            {
+                                // Automatic export runs at most once per day; after that, only requests
+                                // are served.
+                                if (datenow.ToString("yyyy-MM-dd") != MainMod.Config_DataUltimaExportacao)
+                                {
+                                    ProcessaDados(datenow, 0);
+                                }
+
+                                //Ver se exitem Pedidos por processar
+                                SqlConnection conn = new SqlConnection();
+                                conn.ConnectionString = MainMod.ConnStrDBSQL();
+
+                                int numregisto = 0;
+                                String pdata = "";
+
+                                try
+                                {
+                                    conn.Open();
+
+                                    SqlCommand comm = new SqlCommand();
+                                    comm.Connection = conn;
+                                    // One request per tick, oldest numregisto first, and only inside the
+                                    // time window. A failed query leaves numregisto at 0, which reads as
+                                    // no pending request.
+                                    comm.CommandText = "Select top 1 * from IMSXPORT_Pedidos where isnull(Processado,0)=0 order by numregisto";
+                                    SqlDataReader dr = comm.ExecuteReader();
+
+                                    if (dr.Read())
+                                    {
+                                        numregisto = MainMod.drint(dr["numregisto"]);
+                                        pdata = dr["data"].ToString();
+                                    }
+                                    dr.Close();
+                                    dr.Dispose();
+
+                                    conn.Close();
+
+                                }
+                                catch
+                                {
+                                }
+
+                                conn.Dispose();
+
+
+                                if (numregisto != 0)
+                                {
+                                    // pdata must start with yyyy-MM-dd: year, month and day are cut at
+                                    // positions 0, 5 and 8.
+                                    int ano = MainMod.drint(pdata.Substring(0, 4));
+                                    int mes = MainMod.drint(pdata.Substring(5, 2));
+                                    int dia = MainMod.drint(pdata.Substring(8, 2));
+
+                                    DateTime ddata = new DateTime(ano, mes, dia);
+                                    ProcessaDados(ddata, numregisto);
+
+                                }
+
+                            }
                         }
-                        catch
-                        {
-                        }
-
-                        conn.Dispose();
-
-
-                        if (numregisto != 0)
-                        {
-                            // pdata must start with yyyy-MM-dd: year, month and day are cut at
-                            // positions 0, 5 and 8.
-                            int ano = MainMod.drint(pdata.Substring(0, 4));
-                            int mes = MainMod.drint(pdata.Substring(5, 2));
-                            int dia = MainMod.drint(pdata.Substring(8, 2));
-
-                            DateTime ddata = new DateTime(ano, mes, dia);
-                            ProcessaDados(ddata, numregisto);
-
-                        }
-
+                        tmrMain.Start();
                     }
                 }
+            }
+            finally
+            {
                 tmrMain.Start();
             }
-        
         }
 
         /// <summary>
@@ -504,6 +519,8 @@ namespace IMS_Srv
             catch (Exception ex)
             {
                 MainMod.LogEvent(string.Format("TemPedidos:{0}", ex.Message), EventLogEntryType.Error);
+                conn.Close();
+                conn.Dispose();
                 return false;
             }
 
@@ -980,6 +997,12 @@ namespace IMS_Srv
                 // The upload uses MainMod's FTP settings, not the per-company values held in
                 // Empresa.
                 SftpClient sftp = new SftpClient(MainMod.FTP_Address, MainMod.FTP_Port, MainMod.FTP_Login,MainMod.FTP_Pass);
+                // Only a server whose host key has the fingerprint in FTP_HostKey (SHA256:..., as
+                // ssh-keygen -l shows it) is trusted; with any other, Connect fails.
+                sftp.HostKeyReceived += delegate(object s, Renci.SshNet.Common.HostKeyEventArgs chave)
+                {
+                    chave.CanTrust = ("SHA256:" + chave.FingerPrintSHA256) == MainMod.FTP_HostKey;
+                };
                 try
                 {
                     if (!sftp.IsConnected)
@@ -1101,6 +1124,8 @@ namespace IMS_Srv
                 comm.CommandText = sql.ToString();
                 comm.ExecuteNonQuery();
 
+                conn.Close();
+                conn.Dispose();
             }
             catch (Exception ex)
             {
@@ -1222,6 +1247,9 @@ namespace IMS_Srv
                 dr.Close();
                 conn2.Close();
                 conn2.Dispose();
+
+                conn.Close();
+                conn.Dispose();
             }
             catch (Exception ex)
             {
@@ -1425,6 +1453,8 @@ namespace IMS_Srv
                     conn2.Dispose();
                 }
 
+                conn.Close();
+                conn.Dispose();
             }
             catch (Exception ex)
             {
@@ -1554,16 +1584,16 @@ namespace IMS_Srv
 
         /// <summary>
         /// Rewrites each internal code to its national code in the product work table and in both
-        /// sent tables. The three updates for one mapping commit together. An error stops the loop,
-        /// and earlier mappings stay committed. The sent tables keep the converted codes for later
-        /// runs.
+        /// sent tables. The three updates for one mapping commit together. An error stops the loop
+        /// and rolls back that mapping, and earlier mappings stay committed. The sent tables keep
+        /// the converted codes for later runs.
         /// </summary>
         private bool ConverteEquivalencias()
         {
             bool vret = true;
+            SqlConnection conn = new SqlConnection();
             try
             {
-                SqlConnection conn = new SqlConnection();
                 conn.ConnectionString = MainMod.ConnStrDBSQL();
                 conn.Open();
 
@@ -1624,6 +1654,9 @@ namespace IMS_Srv
             {
                 vret = false;
                 MainMod.LogEvent(string.Format("ConverteEquivalencias:{0}", ex.Message), EventLogEntryType.Error);
+                // Closing rolls back the transaction of the mapping that failed.
+                conn.Close();
+                conn.Dispose();
             }
 
             return vret;

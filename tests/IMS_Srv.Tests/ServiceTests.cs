@@ -133,20 +133,32 @@ namespace IMS_Srv.Tests
         }
 
         [Fact]
-        public void ProcessaDados_Pedido_LoginSftpRecusadoFicaPendente()
+        public void ProcessaDados_Pedido_LoginOuChaveDoServidorSftpRecusadosFicaPendente()
         {
             Nova("eurogest_recusa", "500000300", "X01");
             Vendas("eurogest_recusa");
             Executa("eurogest_recusa", "insert into IMSXPORT_Pedidos (data,Processado) values (@p0,0)", "2026-12-09");
+            ApagaRemoto("PT20261209dX01.zip");
             string pass = MainMod.FTP_Pass;
+            string chave = MainMod.FTP_HostKey;
             MainMod.FTP_Pass = "errada";
             try
             {
+                Assert.False((bool)Chama(new Service1(), "ProcessaDados", new DateTime(2026, 12, 9), 1));
+
+                // The right login on a server whose host key is not FTP_HostKey sends nothing.
+                MainMod.FTP_Pass = pass;
+                MainMod.FTP_HostKey = "SHA256:" + Convert.ToBase64String(new byte[32]).TrimEnd('=');
                 Assert.False((bool)Chama(new Service1(), "ProcessaDados", new DateTime(2026, 12, 9), 1));
             }
             finally
             {
                 MainMod.FTP_Pass = pass;
+                MainMod.FTP_HostKey = chave;
+            }
+            using (SftpClient sftp = Sftp())
+            {
+                Assert.False(sftp.Exists("PT20261209dX01.zip"));
             }
 
             Assert.Equal(new[] { "0" }, Texto("eurogest_recusa", "select Processado from IMSXPORT_Pedidos"));
@@ -205,35 +217,46 @@ namespace IMS_Srv.Tests
         {
             Nova("eurogest_filtros", "500000600", "T01");
             Vendas("eurogest_filtros");
-            Service1 servico = new Service1();
+            // Two connections at a time: a step that leaves its connection open makes the next
+            // steps wait for one and fail.
+            string servidor = MainMod.SQLServer;
+            MainMod.SQLServer = servidor + ";Max Pool Size=2";
+            try
+            {
+                Service1 servico = new Service1();
 
-            Executa("eurogest_filtros", "insert into IMSXport_Clientes (Patamar,Conteudo) values (@p0,@p1)", "Grupo", "A");
-            Executa("eurogest_filtros", "insert into IMSXport_Produtos (Patamar,Conteudo) values (@p0,@p1)", "Grupo", "G2");
-            Assert.True((bool)Chama(servico, "ProcessaClientes"));
-            Assert.True((bool)Chama(servico, "ProcessaProdutos"));
-            Assert.Equal(new[] { "C1" }, Texto("eurogest_filtros", "select C2 from IMSXPORT_TransaClientes"));
-            Assert.Equal(new[] { "P2" }, Texto("eurogest_filtros", "select C4 from IMSXPORT_TransaProdutos"));
+                Executa("eurogest_filtros", "insert into IMSXport_Clientes (Patamar,Conteudo) values (@p0,@p1)", "Grupo", "A");
+                Executa("eurogest_filtros", "insert into IMSXport_Produtos (Patamar,Conteudo) values (@p0,@p1)", "Grupo", "G2");
+                Assert.True((bool)Chama(servico, "ProcessaClientes"));
+                Assert.True((bool)Chama(servico, "ProcessaProdutos"));
+                Assert.Equal(new[] { "C1" }, Texto("eurogest_filtros", "select C2 from IMSXPORT_TransaClientes"));
+                Assert.Equal(new[] { "P2" }, Texto("eurogest_filtros", "select C4 from IMSXPORT_TransaProdutos"));
 
-            // Movements: warehouse level and time window; the lists are then cut to what moved.
-            Executa("eurogest_filtros", "delete from IMSXport_Clientes");
-            Executa("eurogest_filtros", "delete from IMSXport_Produtos");
-            Executa("eurogest_filtros", "insert into IMSXport_MovProduto (Patamar,Conteudo) values (@p0,@p1)", "Armazem", "A1");
-            Executa("eurogest_filtros", "insert into IMSXport_MovProduto (Patamar,Conteudo) values (@p0,@p1)", "Hora>=", "12:00");
-            Executa("eurogest_filtros", "insert into IMSXport_MovProduto (Patamar,Conteudo) values (@p0,@p1)", "Hora<=", "18:30");
-            Chama(servico, "ProcessaClientes");
-            Chama(servico, "ProcessaProdutos");
-            Assert.True((bool)Chama(servico, "ProcessaMovProduto", "2026-12-09", "2026-12-05", false));
-            Assert.Equal(new[] { "C2|P2" }, Texto("eurogest_filtros", "select C4 + '|' + C7 from IMSXPORT_MovProdutoEnviado"));
-            Assert.Equal(new[] { "C2" }, Texto("eurogest_filtros", "select C2 from IMSXPORT_TransaClientes"));
-            Assert.Equal(new[] { "P2" }, Texto("eurogest_filtros", "select C4 from IMSXPORT_TransaProdutos"));
+                // Movements: warehouse level and time window; the lists are then cut to what moved.
+                Executa("eurogest_filtros", "delete from IMSXport_Clientes");
+                Executa("eurogest_filtros", "delete from IMSXport_Produtos");
+                Executa("eurogest_filtros", "insert into IMSXport_MovProduto (Patamar,Conteudo) values (@p0,@p1)", "Armazem", "A1");
+                Executa("eurogest_filtros", "insert into IMSXport_MovProduto (Patamar,Conteudo) values (@p0,@p1)", "Hora>=", "12:00");
+                Executa("eurogest_filtros", "insert into IMSXport_MovProduto (Patamar,Conteudo) values (@p0,@p1)", "Hora<=", "18:30");
+                Chama(servico, "ProcessaClientes");
+                Chama(servico, "ProcessaProdutos");
+                Assert.True((bool)Chama(servico, "ProcessaMovProduto", "2026-12-09", "2026-12-05", false));
+                Assert.Equal(new[] { "C2|P2" }, Texto("eurogest_filtros", "select C4 + '|' + C7 from IMSXPORT_MovProdutoEnviado"));
+                Assert.Equal(new[] { "C2" }, Texto("eurogest_filtros", "select C2 from IMSXPORT_TransaClientes"));
+                Assert.Equal(new[] { "P2" }, Texto("eurogest_filtros", "select C4 from IMSXPORT_TransaProdutos"));
 
-            // On a quarter's first day the full lists stay.
-            Movimento("eurogest_filtros", "2026-10-01", "13:00", "C2", "P2", 1, "C", "A1");
-            Chama(servico, "ProcessaClientes");
-            Chama(servico, "ProcessaProdutos");
-            Assert.True((bool)Chama(servico, "ProcessaMovProduto", "2026-10-01", "2026-09-27", false));
-            Assert.Equal(new[] { "C1", "C2" }, Texto("eurogest_filtros", "select C2 from IMSXPORT_TransaClientes order by C2"));
-            Assert.Equal(new[] { "P1", "P2" }, Texto("eurogest_filtros", "select C4 from IMSXPORT_TransaProdutos order by C4"));
+                // On a quarter's first day the full lists stay.
+                Movimento("eurogest_filtros", "2026-10-01", "13:00", "C2", "P2", 1, "C", "A1");
+                Chama(servico, "ProcessaClientes");
+                Chama(servico, "ProcessaProdutos");
+                Assert.True((bool)Chama(servico, "ProcessaMovProduto", "2026-10-01", "2026-09-27", false));
+                Assert.Equal(new[] { "C1", "C2" }, Texto("eurogest_filtros", "select C2 from IMSXPORT_TransaClientes order by C2"));
+                Assert.Equal(new[] { "P1", "P2" }, Texto("eurogest_filtros", "select C4 from IMSXPORT_TransaProdutos order by C4"));
+            }
+            finally
+            {
+                MainMod.SQLServer = servidor;
+            }
         }
     }
 }
