@@ -1503,7 +1503,7 @@ namespace IMS_Srv
             //Faz o Arredondamento
             comm.CommandText = "select isnull(conteudo,'') from IMSXport_MovProduto where Patamar='Arredonda'";
             String arred = "";
-            int teste = 1;
+            int modo = 1;
             try
             {
                 arred = comm.ExecuteScalar().ToString();
@@ -1511,15 +1511,15 @@ namespace IMS_Srv
                 // other text or a missing row keeps 1.
                 if (arred.ToLower() == "normal")
                 {
-                    teste = 1;
+                    modo = 1;
                 }
                 else if (arred.ToLower() == "excesso")
                 {
-                    teste = 3;
+                    modo = 3;
                 }
                 else if (arred.ToLower() == "defeito")
                 {
-                    teste = 2;
+                    modo = 2;
                 }
             }
             catch
@@ -1549,9 +1549,9 @@ namespace IMS_Srv
                 int num = MainMod.drint(dr["numregisto"]);
                 double q = MainMod.drdouble(dr["c11"]);
 
-                double n = q * (((double)perc/100));
+                double n = q * (perc / 100);
 
-                double vn = (MainMod.ArredondaVal(q + n, ncasas, teste));
+                double vn = MainMod.ArredondaVal(q + n, ncasas, modo);
                 // A negative result leaves the row at its original quantity.
                 if (vn >= 0)
                 {
