@@ -961,7 +961,7 @@ namespace IMS_Srv
 
 
                 //Gera o zip protegido por Password
-                String filetest = Path.GetTempPath()+MainMod.Config_Pais + Data + "d" + MainMod.Config_CodigoFonteDados + ".zip";
+                String filepathzip = Path.GetTempPath()+MainMod.Config_Pais + Data + "d" + MainMod.Config_CodigoFonteDados + ".zip";
                 
                 // Named Config_Pais + yyyyMMdd + "d" + Config_CodigoFonteDados, with no dot before
                 // the code unlike the inner files. It is uploaded under the same name to the
@@ -972,16 +972,16 @@ namespace IMS_Srv
                 {
                     // Any earlier zip of the same name is removed first; a failed delete is
                     // ignored.
-                    if (File.Exists(filetest))
+                    if (File.Exists(filepathzip))
                     {
-                        File.Delete(filetest);
+                        File.Delete(filepathzip);
                     }
                 }
-                catch (Exception er)
+                catch (Exception)
                 {
                 }
 
-                C1.C1Zip.C1ZipFile zip = new C1.C1Zip.C1ZipFile(filetest);
+                C1.C1Zip.C1ZipFile zip = new C1.C1Zip.C1ZipFile(filepathzip);
                 // The password is set before entries are added, since it applies to entries as
                 // they are added.
                 zip.Password = MainMod.ZIP_Password;
@@ -1014,7 +1014,7 @@ namespace IMS_Srv
                     {
                         try
                         {
-                            using (var fs2 = new FileStream(filetest, FileMode.Open))
+                            using (var fs2 = new FileStream(filepathzip, FileMode.Open))
                             {
                                 sftp.BufferSize = 4 * 1024; // bypass Payload error large files
                                 sftp.UploadFile(fs2, Path.GetFileName(remotefile));
