@@ -501,12 +501,12 @@ namespace IMS_Srv
                 return false;
             }
 
-            SqlCommand ccom = new SqlCommand();
-            ccom.Connection = conn;
-            ccom.CommandText = "Select top 1 * from IMSXPORT_Pedidos where isnull(Processado,0)=0 order by numregisto";
+            SqlCommand comm = new SqlCommand();
+            comm.Connection = conn;
+            comm.CommandText = "Select top 1 * from IMSXPORT_Pedidos where isnull(Processado,0)=0 order by numregisto";
             try
             {
-                SqlDataReader dr = ccom.ExecuteReader();
+                SqlDataReader dr = comm.ExecuteReader();
 
                 if (dr.Read())
                 {
