@@ -548,8 +548,6 @@ namespace IMS_Srv
             SqlCommand comm = new SqlCommand();
             comm.Connection = conn;
 
-            DateTime d = data;
-
             String datanini="";
             String datanfin="";
             // A request exports its own date and compares with that date plus Config_DiasCompara.
@@ -557,14 +555,14 @@ namespace IMS_Srv
             // on day D exports D-1 and compares with D-5.
             if (numregistopedido != 0)
             {
-                datanini = d.ToString("yyyy-MM-dd");
-                datanfin = d.AddDays(MainMod.Config_DiasCompara).ToString("yyyy-MM-dd");
+                datanini = data.ToString("yyyy-MM-dd");
+                datanfin = data.AddDays(MainMod.Config_DiasCompara).ToString("yyyy-MM-dd");
             }
             else
             {
                 //Em Automatico subtrai sempre mais um dia, para gerar sempre os dias que faltam apurar
-                datanini = d.AddDays(-1).ToString("yyyy-MM-dd");
-                datanfin = d.AddDays(MainMod.Config_DiasCompara-1).ToString("yyyy-MM-dd");
+                datanini = data.AddDays(-1).ToString("yyyy-MM-dd");
+                datanfin = data.AddDays(MainMod.Config_DiasCompara-1).ToString("yyyy-MM-dd");
             }
 
             // Nothing before Config_DataControlo is exported. The yyyy-MM-dd strings order like
@@ -619,7 +617,7 @@ namespace IMS_Srv
                     {
                         // Only automatic runs advance DataUltimaExportacao, and only after the
                         // upload succeeded. A request never moves it.
-                        ActualizaUltDataProcessamento(d.ToString("yyyy-MM-dd"));
+                        ActualizaUltDataProcessamento(data.ToString("yyyy-MM-dd"));
                     }
                 }
 
@@ -1223,7 +1221,7 @@ namespace IMS_Srv
                 conn2.Open();
 
                 comm.Connection = conn2;
-                comm.CommandText = String.Format("Select numregisto,c13 from IMSXPORT_TransaClientes ");
+                comm.CommandText = "Select numregisto,c13 from IMSXPORT_TransaClientes ";
                 SqlDataReader dr = comm.ExecuteReader();
                 while (dr.Read())
                 {
@@ -1578,8 +1576,7 @@ namespace IMS_Srv
 
         private bool ProcessaPercs(String Data)
         {
-            bool vret = true;
-            return vret;
+            return true;
         }
 
         /// <summary>
