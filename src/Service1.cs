@@ -220,8 +220,7 @@ namespace IMS_Srv
                             e.FTP_WritePath = dr["FTP_PathWrite"].ToString();
                             // FTP_Passivo equal to 1 selects passive mode; any other value is
                             // active.
-                            int ia = MainMod.drint(dr["FTP_Passivo"]);
-                            e.FTP_Passive = (ia==1);
+                            e.FTP_Passive = MainMod.drint(dr["FTP_Passivo"]) == 1;
                             e.InitFTP();
 
                             listaEmpresas.Add(e);
